@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DrariTro.Models;
-using CommunityToolkit.Maui.Core.Extensions;
 
 namespace DrariTro.Service;
 

@@ -25,7 +25,7 @@ namespace DrariTro.Service
          
         }
 
-        public static async void DisplaySnackMessage(string text, int Theme = 1, int Duration=3, IView Anchor = null)
+        public static async void DisplaySnackMessage(string text, int Theme = 1, int duration=3, IView Anchor = null)
         {
             var cancellationTokenSource = new CancellationTokenSource();
            
@@ -54,11 +54,11 @@ namespace DrariTro.Service
 
             string actionButtonText = "";
             // Duration is whole seconds, so the default 3 shows the snackbar for three seconds.
-            var duration = TimeSpan.FromSeconds(Duration);
+            var snackbarDuration = TimeSpan.FromSeconds(duration);
 
             // A null Anchor leaves the snackbar unanchored, and the null action means no handler
             // runs for the empty button.
-            var snackbar = Snackbar.Make(text, null, actionButtonText, duration, snackbarOptions, Anchor);
+            var snackbar = Snackbar.Make(text, null, actionButtonText, snackbarDuration, snackbarOptions, Anchor);
             await snackbar.Show(cancellationTokenSource.Token);
            
 

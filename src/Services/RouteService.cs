@@ -4,11 +4,11 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Core.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Devices;
 
 using DrariTro.Service;
+using DrariTro.SQL;
 
 namespace DrariTro.Services
 {
@@ -17,7 +17,7 @@ namespace DrariTro.Services
     /// storage per request, so a changed login or host applies on the next call without rebuilding
     /// this service.
     /// </summary>
-    public class RouteService
+    public class RouteService : IDataSyncService
     {
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly DBStorageService _dbStorageService;
@@ -50,6 +50,22 @@ namespace DrariTro.Services
         {
             _dbStorageService = dBStorageService;
             _httpClientFactory = httpClientFactory;
+        }
+
+        /// <summary>
+        /// The back office is the one order source besides the device's own database.
+        /// </summary>
+        public int SyncSourcePriority => 1;
+
+        /// <summary>
+        /// Finds the order with that purchase-order number on the signed-in driver's route.
+        /// </summary>
+        public async Task<Model.Order> FetchAndLogOrderDetailsAsync(int orderNumber)
+        {
+            var orders = await GetRoutes();
+            var order = orders?.FirstOrDefault(o => o.PurchaseOrderNumber == orderNumber.ToString());
+            LoggingService.LogInfo(order == null ? $"Order {orderNumber} not found on the back office" : $"Order {orderNumber} fetched from the back office: {order.DocumentId}");
+            return order;
         }
         
         /// <summary>

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using SkiaSharp;
-using DrariTro.Models;
+using DrariTro.Model;
 
 namespace DrariTro.Services;
 

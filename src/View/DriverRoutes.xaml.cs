@@ -16,6 +16,7 @@ public partial class DriverRoutes : ContentPage
     public DriverRoutes(DriverRoutesViewModel viewModel)
     {
         InitializeComponent();
+        OrdersView.ItemTemplate = new DataTemplate(CreateOrderCard);
         BindingContext = viewModel;
         this.ViewModel = viewModel;
     }

@@ -6,16 +6,11 @@ namespace DrariTro.View;
 [QueryProperty(nameof(Refresh), "refresh")]
 public partial class OrderDetails : ContentPage
 {
-	public OrderDetails()
-	{
-		InitializeComponent();
-	}
-
 	/// <summary>
 	/// Every binding is compiled against OrderDetailsViewModel, so the section only works when that
 	/// type is the inherited BindingContext.
 	/// </summary>
-	private View CreateDeliverySection()
+	private Microsoft.Maui.Controls.View CreateDeliverySection()
 	{
 		var alreadyDeliveredCheck = new CheckBox();
 		// Two-way so that ticking the box writes AlreadyDelivered back to the view model.
@@ -28,7 +23,7 @@ public partial class OrderDetails : ContentPage
 		signatureImage.SetBinding(Image.SourceProperty, static (OrderDetailsViewModel vm) => vm.PNGSource);
 
 		var clearSignatureButton = new Button { Text = "Clear" };
-		clearSignatureButton.SetBinding(Button.CommandProperty, static (OrderDetailsViewModel vm) => vm.ClearSignatureCommand);
+		clearSignatureButton.SetBinding(Button.CommandProperty, nameof(OrderDetailsViewModel.ClearSignatureCommand));
 		// Clear, Take Photo and Complete Delivery all follow ShowSignatureBox, so they appear and
 		// disappear together.
 		clearSignatureButton.SetBinding(Button.IsVisibleProperty, static (OrderDetailsViewModel vm) => vm.ShowSignatureBox);
@@ -38,15 +33,17 @@ public partial class OrderDetails : ContentPage
 		// while PODCameraEnabled is false.
 		cameraButton.SetBinding(Button.IsEnabledProperty, static (OrderDetailsViewModel vm) => vm.PODCameraEnabled);
 		cameraButton.SetBinding(Button.IsVisibleProperty, static (OrderDetailsViewModel vm) => vm.ShowSignatureBox);
+		cameraButton.SetBinding(Button.CommandProperty, nameof(OrderDetailsViewModel.AddPhotoCommand));
 
 		var photoRequiredLabel = new Label();
 		photoRequiredLabel.SetBinding(Label.TextProperty, static (OrderDetailsViewModel vm) => vm.Label_PhotoOfDeliveryRequiredOrNot);
 
 		var photosView = new CollectionView();
 		photosView.SetBinding(ItemsView.ItemsSourceProperty, static (OrderDetailsViewModel vm) => vm.DisplayItems);
+		photosView.ItemTemplate = new DataTemplate(CreatePhotoCell);
 
 		var completeDeliveryButton = new Button { Text = "Complete Delivery" };
-		completeDeliveryButton.SetBinding(Button.CommandProperty, static (OrderDetailsViewModel vm) => vm.CompleteDeliveryCommand);
+		completeDeliveryButton.SetBinding(Button.CommandProperty, nameof(OrderDetailsViewModel.CompleteDeliveryCommand));
 		completeDeliveryButton.SetBinding(Button.IsVisibleProperty, static (OrderDetailsViewModel vm) => vm.ShowSignatureBox);
 
 		return new VerticalStackLayout
@@ -62,5 +59,27 @@ public partial class OrderDetails : ContentPage
 				completeDeliveryButton
 			}
 		};
+	}
+
+	/// <summary>
+	/// A cell of the photo strip: the thumbnail with its delete button, or the button that adds a
+	/// photo.
+	/// </summary>
+	private Microsoft.Maui.Controls.View CreatePhotoCell()
+	{
+		var thumbnail = new Image { HeightRequest = 80, WidthRequest = 80 };
+		thumbnail.SetBinding(Image.SourceProperty, static (PhotoItem item) => item.Source);
+		thumbnail.SetBinding(Image.IsVisibleProperty, static (PhotoItem item) => item.IsAddButton, converter: new CommunityToolkit.Maui.Converters.InvertedBoolConverter());
+
+		var deleteButton = new Button { Text = "Delete Photo" };
+		deleteButton.SetBinding(Button.CommandProperty, new Binding(nameof(OrderDetailsViewModel.DeletePODPhotoCommand), source: BindingContext));
+		deleteButton.SetBinding(Button.CommandParameterProperty, static (PhotoItem item) => item.Source);
+		deleteButton.SetBinding(Button.IsVisibleProperty, static (PhotoItem item) => item.IsAddButton, converter: new CommunityToolkit.Maui.Converters.InvertedBoolConverter());
+
+		var addButton = new Button { Text = "Add Photo" };
+		addButton.SetBinding(Button.CommandProperty, new Binding(nameof(OrderDetailsViewModel.AddPhotoCommand), source: BindingContext));
+		addButton.SetBinding(Button.IsVisibleProperty, static (PhotoItem item) => item.IsAddButton);
+
+		return new HorizontalStackLayout { Children = { thumbnail, deleteButton, addButton } };
 	}
 }

@@ -2,13 +2,13 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using CommunityToolkit.Maui.Views;
-using ZXing.Net.Maui;
 using DrariTro.SQL;
 using DrariTro.Model;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
+using DrariTro.ViewModel;
 using System.Collections.ObjectModel;
 
 namespace DrariTro.View;
@@ -22,6 +22,12 @@ public partial class OrderDetails : ContentPage
     public OrderDetails()
     {
         InitializeComponent();
+        BindingContext = App.Services.GetRequiredService<OrderDetailsViewModel>();
+        DeliverySection.Content = CreateDeliverySection();
+        PoLinesView.ItemsSource = PoLines;
+        EditLines.ItemTemplate = CreateLineTemplate();
+        UpdateOrder.Clicked += (sender, e) => ToggleOnEdit();
+        OrderScanResult.Completed += (sender, e) => UpdatePoLines();
         OrderScanResult.Text = "Scan PO to view order details";
         AddLine.IsVisible = false;
         RemoveLine.IsVisible = false;
@@ -31,6 +37,11 @@ public partial class OrderDetails : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
+        if (BindingContext is OrderDetailsViewModel { Order: not null } viewModel)
+        {
+            viewModel.ResetState();
+            OrderScanResult.Text = viewModel.Order.PurchaseOrderNumber;
+        }
         // Refresh is a one-shot flag set by navigation; clearing it stops every later reappearance
         // from reloading the lines.
         if (Refresh)
@@ -43,7 +54,7 @@ public partial class OrderDetails : ContentPage
     /// <summary>
     /// Item template for an editable order line
     /// </summary>
-    private static DataTemplate CreateLineTemplate() => new DataTemplate(() =>
+    private DataTemplate CreateLineTemplate() => new DataTemplate(() =>
     {
         var productCode = new Entry();
         productCode.SetBinding(Entry.TextProperty, nameof(Line.ProductCode));
@@ -55,6 +66,12 @@ public partial class OrderDetails : ContentPage
         quantityAccepted.SetBinding(Entry.TextProperty, nameof(Line.QuantityAccepted));
         var quantityRejected = new Entry { Keyboard = Keyboard.Numeric };
         quantityRejected.SetBinding(Entry.TextProperty, nameof(Line.QuantityRejected));
+        foreach (var quantity in new[] { quantityOrdered, quantityAccepted, quantityRejected })
+        {
+            var validation = new NumericValidationBehavior();
+            validation.NumChanged += OnEntryDataValidated;
+            quantity.Behaviors.Add(validation);
+        }
 
         var grid = new Grid
         {

@@ -1,9 +1,7 @@
 using Microsoft.Maui.Controls;
 using RadioButton = Microsoft.Maui.Controls.RadioButton;
 using DrariTro.View;
-using DrariTro.Logic;
 using DrariTro.Model;
-using DrariTro.Utils;
 using Microsoft.Maui.Devices;
 using Grid = Microsoft.Maui.Controls.Grid;
 using Microsoft.Maui.Controls.PlatformConfiguration;

@@ -7,13 +7,12 @@ using System.Security;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DrariTro.ContentPage;
-using DrariTro.CustomElements;
 using DrariTro.Helpers;
 using DrariTro.Model;
-using DrariTro.Table;
 using DrariTro.ViewModel;
+#if ANDROID
 using static Android.Graphics.Bitmap;
+#endif
 
 namespace DrariTro.View;
 

@@ -16,7 +16,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Storage;
 using DrariTro.Configuration;
-using DrariTro.Helper;
 using DrariTro.Model;
 using DrariTro.Service;
 using DrariTro.Services;

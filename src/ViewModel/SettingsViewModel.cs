@@ -87,6 +87,11 @@ public partial class SettingsViewModel : BaseViewModel
     [ObservableProperty]
     bool showHostBox;
 
+    /// <summary>Set by whoever opens the page for a one-off or first-run configuration, which hides the back arrow.</summary>
+    public bool IsTemporarySettings { get; set; }
+
+    public bool IsInitialConfiguration { get; set; }
+
     private readonly ISecureStorageService secureStorageService;
     private readonly SettingsService settingsService;
 

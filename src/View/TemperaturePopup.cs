@@ -1,0 +1,52 @@
+using CommunityToolkit.Maui.Views;
+using CommunityToolkit.Mvvm.Messaging;
+using DrariTro.Messages;
+using DrariTro.ViewModel;
+
+namespace DrariTro.View;
+
+/// <summary>Start and end truck temperatures of the shift; closes with the view model's ClosePopupMessage.</summary>
+public class TemperaturePopup : Popup
+{
+	public TemperaturePopup(TemperaturePopupViewModel viewModel)
+	{
+		BindingContext = viewModel;
+		WeakReferenceMessenger.Default.Register<ClosePopupMessage>(this, (popup, message) =>
+		{
+			WeakReferenceMessenger.Default.Unregister<ClosePopupMessage>(popup);
+			((Popup)popup).Close(message.Result);
+		});
+
+		var start = new Entry { Placeholder = "Start Temperature", Keyboard = Keyboard.Numeric };
+		start.SetBinding(Entry.TextProperty, nameof(TemperaturePopupViewModel.StartTemperature));
+		var end = new Entry { Placeholder = "End Temperature", Keyboard = Keyboard.Numeric };
+		end.SetBinding(Entry.TextProperty, nameof(TemperaturePopupViewModel.EndTemperature));
+		var date = new DatePicker();
+		date.SetBinding(DatePicker.DateProperty, nameof(TemperaturePopupViewModel.TemperatureDate));
+
+		Content = new VerticalStackLayout
+		{
+			Padding = 20,
+			Spacing = 10,
+			BackgroundColor = Colors.White,
+			Children =
+			{
+				new Label { Text = "Truck Temperatures", FontAttributes = FontAttributes.Bold },
+				start,
+				Button("Clear Start", nameof(TemperaturePopupViewModel.ClearStartTemperatureCommand)),
+				end,
+				Button("Clear End", nameof(TemperaturePopupViewModel.ClearEndTemperatureCommand)),
+				date,
+				Button("Save", nameof(TemperaturePopupViewModel.SaveTemperatureCommand)),
+				Button("Close", nameof(TemperaturePopupViewModel.ClosePopupCommand)),
+			}
+		};
+	}
+
+	internal static Button Button(string text, string command)
+	{
+		var button = new Button { Text = text };
+		button.SetBinding(Microsoft.Maui.Controls.Button.CommandProperty, command);
+		return button;
+	}
+}

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace DrariTro.ViewModel;
+
+public partial class BaseViewModel : ObservableObject
+{
+}
