@@ -14,6 +14,10 @@ public class Line
     public int QuantityOrdered { get; set; }
     public int QuantityAccepted { get; set; }
     public int QuantityRejected { get; set; }
+    /// <summary>Added on the device by the PO lookup, not yet stored.</summary>
+    [Ignore]
     public bool IsNewLine { get; set; }
+    /// <summary>Read from the stored order by the PO lookup.</summary>
+    [Ignore]
     public bool IsExistingLine { get; set; }
 }

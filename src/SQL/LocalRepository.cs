@@ -18,14 +18,21 @@ public sealed class LocalRepository : IDisposable
         connection.CreateTables<Order, Line>();
     }
 
-    public Order? GetOrderByPoNumber(string poNumber) =>
-        connection.FindWithQuery<Order>("select * from \"Order\" where PurchaseOrderNumber = ?", poNumber);
+    /// <summary>The stored order with that number, with its lines.</summary>
+    public Order? GetOrderByPoNumber(string poNumber)
+    {
+        var order = connection.FindWithQuery<Order>("select * from \"Order\" where PurchaseOrderNumber = ?", poNumber);
+        if (order != null)
+            order.Lines = connection.Table<Line>().Where(l => l.DocumentId == order.DocumentId).OrderBy(l => l.LineId).ToList();
+        return order;
+    }
 
+    /// <summary>The lines of the order with that purchase-order number, each marked as existing.</summary>
     public Collection<Line>? GetLinesByOrderId(string orderId)
     {
-        var order = GetOrderByPoNumber(orderId);
-        if (order == null) return null;
-        return new Collection<Line>(connection.Table<Line>().Where(l => l.DocumentId == order.DocumentId).OrderBy(l => l.LineId).ToList());
+        var lines = GetOrderByPoNumber(orderId)?.Lines;
+        lines?.ForEach(l => l.IsExistingLine = true);
+        return lines == null ? null : new Collection<Line>(lines);
     }
 
     /// <summary>

@@ -30,10 +30,7 @@ public class CsvOrdersService : IOrdersService
         {
             var line = orderLines.FirstOrDefault(l => string.Equals(l.ProductCode, cells[1], StringComparison.OrdinalIgnoreCase));
             if (line != null)
-            {
-                line.IsExistingLine = true;
                 order.Matched.Add(line);
-            }
             else
             {
                 int.TryParse(cells[3], out var quantity);

@@ -60,11 +60,11 @@ public partial class OrderDetails : ContentPage
         productCode.SetBinding(Entry.TextProperty, nameof(Line.ProductCode));
         var description = new Entry();
         description.SetBinding(Entry.TextProperty, nameof(Line.Description));
-        var quantityOrdered = new Entry { Keyboard = Keyboard.Numeric };
+        var quantityOrdered = new Entry { Keyboard = Keyboard.Numeric, Placeholder = "Qty Ordered" };
         quantityOrdered.SetBinding(Entry.TextProperty, nameof(Line.QuantityOrdered));
-        var quantityAccepted = new Entry { Keyboard = Keyboard.Numeric };
+        var quantityAccepted = new Entry { Keyboard = Keyboard.Numeric, Placeholder = "Qty Accepted" };
         quantityAccepted.SetBinding(Entry.TextProperty, nameof(Line.QuantityAccepted));
-        var quantityRejected = new Entry { Keyboard = Keyboard.Numeric };
+        var quantityRejected = new Entry { Keyboard = Keyboard.Numeric, Placeholder = "Qty Rejected" };
         quantityRejected.SetBinding(Entry.TextProperty, nameof(Line.QuantityRejected));
         foreach (var quantity in new[] { quantityOrdered, quantityAccepted, quantityRejected })
         {
@@ -165,9 +165,8 @@ public partial class OrderDetails : ContentPage
             // typed-number path never changes its visibility.
             RemoveLine.IsVisible = displayPo.Matched != null && displayPo.Matched.Count > 0;
             UpdateOrder.IsVisible = true;
-            // Only the scan path fills lines and matched; a typed PO number leaves the previous
-            // values, so Cancel, Submit and the log handlers act on whatever order was last
-            // scanned.
+            // Both paths fill lines and matched, so Cancel, Submit and the log handlers act on the
+            // order shown.
             lines = displayPo.Lines ?? [];
             matched = displayPo.Matched ?? [];
         }
@@ -202,6 +201,8 @@ public partial class OrderDetails : ContentPage
                 MatchStatus.Text = $"Match Status: {displayPo.MatchedStatus}";
                 AddLine.IsVisible = true;
                 UpdateOrder.IsVisible = true;
+                lines = poLines?.ToList() ?? [];
+                matched = [];
             }
         }
     }
@@ -211,9 +212,10 @@ public partial class OrderDetails : ContentPage
     /// </summary>
     private async void OnDetailsClicked(object? sender, EventArgs e)
     {
-        // Opens a new instance with Refresh set, so its OnAppearing calls RefreshLines using that
-        // instance's own entry text.
+        // Opens a new instance with Refresh set and this page's PO number, which its OnAppearing
+        // reloads through RefreshLines.
         var newPage = new OrderDetails();
+        newPage.OrderScanResult.Text = OrderScanResult.Text;
         newPage.Refresh = true;
         await Navigation.PushAsync(newPage);
     }
@@ -261,10 +263,9 @@ public partial class OrderDetails : ContentPage
         {
             
             LocalRepository localRepository = new LocalRepository();
-            // The repository calls here run only when some line is neither new nor existing; if
-            // every line is flagged, the else branch runs instead and the user sees "Changes were
-            // not saved" followed by "Changes Saved".
-            if (lines.Any(l => !l.IsNewLine && !l.IsExistingLine))
+            // The repository calls here run when some line is new or existing; with none, the
+            // edits are put back and the user is told they were not saved.
+            if (lines.Any(l => l.IsNewLine || l.IsExistingLine))
             {
                 // Existing lines (updates)
                 lines.Where(m => m.IsExistingLine).ToList()
@@ -290,6 +291,7 @@ public partial class OrderDetails : ContentPage
     /// </summary>
     private void OnEntryDataValidated(object sender, NumericValidationBehavior.OnNumChangeArgs e)
     {
+        needsUpdate = true;
         // Each validation event logs every line of the order, not only the changed entry.
         foreach (Line line in lines)
         {

@@ -13,7 +13,18 @@ namespace DrariTro.View
         /// <summary>The rows of the purchase-order lookup, shown in PoLinesView.</summary>
         private readonly ObservableRangeCollection<string> PoLines = new();
 
-        private bool OnEdit;
+        private bool onEdit;
+        /// <summary>Edit mode shows the order's lines as editable rows.</summary>
+        private bool OnEdit
+        {
+            get => onEdit;
+            set
+            {
+                onEdit = value;
+                EditLines.ItemsSource = value ? lines : null;
+                EditLines.IsVisible = value;
+            }
+        }
         private bool needsUpdate;
         private List<Line> lines = [];
         private List<Line> matched = [];

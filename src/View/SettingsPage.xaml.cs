@@ -65,6 +65,12 @@ public partial class SettingsPage : Microsoft.Maui.Controls.ContentPage
         }
     }
 
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await _settingsViewModel.LoadSettings();
+    }
+
     /// <summary>
     /// Builds the whole page in code; every binding path names a property or command on
     /// SettingsViewModel.

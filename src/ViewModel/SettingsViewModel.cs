@@ -343,6 +343,7 @@ public partial class SettingsViewModel : BaseViewModel
             if (IsAdmin)
             {
                 if (settingsService.GPSTrackingEnabled != GPSEnabled) settingsService.GPSTrackingEnabled = GPSEnabled;
+                await gPSServiceManager.CheckAndEnableGPSSetting();
                 GlobalVariables.IsAdmin = false;
                 ToastService.DisplayMessage("Settings Saved - Admin Mode Now Disabled");
             }
