@@ -1,0 +1,71 @@
+using BackOffice;
+using DeviceStandIn;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DrariTro.Tests;
+
+/// <summary>The back-office stand-in, started once a test run on a free loopback port, on a copy of its sample data.</summary>
+public static class BackOfficeHost
+{
+    static readonly Lazy<(string Url, string Data)> started = new(Start);
+
+    public static string Url => started.Value.Url;
+
+    public static string Received => Path.Combine(started.Value.Data, "received");
+
+    static (string, string) Start()
+    {
+        var source = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(source, "stubs", "BackOffice", "Data")))
+            source = Path.GetDirectoryName(source);
+        var data = Directory.CreateTempSubdirectory("backoffice-").FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(source, "stubs", "BackOffice", "Data"), "*.json"))
+            File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
+        var app = BackOfficeServer.Create(["--urls", "http://127.0.0.1:0", "--data", data]);
+        app.StartAsync().GetAwaiter().GetResult();
+        return (app.Urls.First(), data);
+    }
+}
+
+/// <summary>A test on the app started in a new phone, with the driver's steps as helpers.</summary>
+public abstract class AppTest : IDisposable
+{
+    protected Phone Phone = Phone.Start();
+
+    public void Dispose() => Phone.Stop();
+
+    protected static T Service<T>() => App.Services.GetRequiredService<T>();
+
+    /// <summary>Starts the app again on the same phone storage.</summary>
+    protected void Restart() => Phone = Phone.Start(new PhoneOptions { DataFolder = Phone.DataFolder });
+
+    protected async Task SaveSettings(string host)
+    {
+        await Phone.Tap("Settings");
+        await Phone.Type("Host:", host);
+        await Phone.Type("Enter Company Name", "Acme");
+        await Phone.Tap("Save");
+        await Phone.WaitFor("Settings Saved");
+    }
+
+    protected async Task SignIn(string user = "driver1@example.com", string password = "driver1pass")
+    {
+        await SaveSettings(BackOfficeHost.Url);
+        await Phone.Tap("Login");
+        await Phone.Type("Email Address", user);
+        await Phone.Type("Password", password);
+        await Phone.Tap("Login");
+        await Phone.WaitFor("Order List");
+    }
+
+    /// <summary>Signs in and syncs the driver's route.</summary>
+    protected async Task SyncRoute()
+    {
+        await SignIn();
+        await Phone.Tap("Sync");
+        await Phone.WaitFor("Remaining Orders: 3");
+        await Phone.WaitFor("Harbourview Cafe");
+    }
+}
