@@ -18,9 +18,9 @@ public class TemperaturePopup : Popup
 		});
 
 		var start = new Entry { Placeholder = "Start Temperature", Keyboard = Keyboard.Numeric };
-		start.SetBinding(Entry.TextProperty, nameof(TemperaturePopupViewModel.StartTemperature));
+		start.SetBinding(Entry.TextProperty, nameof(TemperaturePopupViewModel.StartTemperature), converter: new ReadingConverter());
 		var end = new Entry { Placeholder = "End Temperature", Keyboard = Keyboard.Numeric };
-		end.SetBinding(Entry.TextProperty, nameof(TemperaturePopupViewModel.EndTemperature));
+		end.SetBinding(Entry.TextProperty, nameof(TemperaturePopupViewModel.EndTemperature), converter: new ReadingConverter());
 		var date = new DatePicker();
 		date.SetBinding(DatePicker.DateProperty, nameof(TemperaturePopupViewModel.TemperatureDate));
 
@@ -48,5 +48,14 @@ public class TemperaturePopup : Popup
 		var button = new Button { Text = text };
 		button.SetBinding(Microsoft.Maui.Controls.Button.CommandProperty, command);
 		return button;
+	}
+
+	/// <summary>An emptied entry is no reading (null); the binding alone cannot turn "" into an int?.</summary>
+	sealed class ReadingConverter : IValueConverter
+	{
+		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value;
+
+		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) =>
+			string.IsNullOrEmpty(value as string) ? null : value;
 	}
 }
