@@ -64,8 +64,20 @@ public abstract class AppTest : IDisposable
     protected async Task SyncRoute()
     {
         await SignIn();
+        await Settle();
         await Phone.Tap("Sync");
         await Phone.WaitFor("Remaining Orders: 3");
         await Phone.WaitFor("Harbourview Cafe");
+        await Settle();
+    }
+
+    /// <summary>Waits until the screen has been neither busy nor syncing for 150 ms: the order list
+    /// loads on appearing and again on Loaded (each 50 ms later), and ignores Sync while it loads.</summary>
+    protected async Task Settle()
+    {
+        var end = DateTime.UtcNow.AddSeconds(10);
+        for (var quiet = DateTime.UtcNow; DateTime.UtcNow - quiet < TimeSpan.FromMilliseconds(150) && DateTime.UtcNow < end; await Task.Delay(20))
+            if (Phone.Screen() is var screen && (screen.Contains("(busy") || screen.Contains("[Sync (disabled)]")))
+                quiet = DateTime.UtcNow;
     }
 }
