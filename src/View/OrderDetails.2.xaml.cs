@@ -62,7 +62,7 @@ public partial class OrderDetails : ContentPage
 	}
 
 	/// <summary>
-	/// A cell of the photo strip: the thumbnail with its delete button, or the button that adds a
+	/// A cell of the photo strip: the thumbnail, which a tap deletes, or the button that adds a
 	/// photo.
 	/// </summary>
 	private Microsoft.Maui.Controls.View CreatePhotoCell()
@@ -70,16 +70,15 @@ public partial class OrderDetails : ContentPage
 		var thumbnail = new Image { HeightRequest = 80, WidthRequest = 80 };
 		thumbnail.SetBinding(Image.SourceProperty, static (PhotoItem item) => item.Source);
 		thumbnail.SetBinding(Image.IsVisibleProperty, static (PhotoItem item) => item.IsAddButton, converter: new CommunityToolkit.Maui.Converters.InvertedBoolConverter());
-
-		var deleteButton = new Button { Text = "Delete Photo" };
-		deleteButton.SetBinding(Button.CommandProperty, new Binding(nameof(OrderDetailsViewModel.DeletePODPhotoCommand), source: BindingContext));
-		deleteButton.SetBinding(Button.CommandParameterProperty, static (PhotoItem item) => item.Source);
-		deleteButton.SetBinding(Button.IsVisibleProperty, static (PhotoItem item) => item.IsAddButton, converter: new CommunityToolkit.Maui.Converters.InvertedBoolConverter());
+		var delete = new TapGestureRecognizer();
+		delete.SetBinding(TapGestureRecognizer.CommandProperty, new Binding(nameof(OrderDetailsViewModel.DeletePODPhotoCommand), source: BindingContext));
+		delete.SetBinding(TapGestureRecognizer.CommandParameterProperty, static (PhotoItem item) => item.Source);
+		thumbnail.GestureRecognizers.Add(delete);
 
 		var addButton = new Button { Text = "Add Photo" };
 		addButton.SetBinding(Button.CommandProperty, new Binding(nameof(OrderDetailsViewModel.AddPhotoCommand), source: BindingContext));
 		addButton.SetBinding(Button.IsVisibleProperty, static (PhotoItem item) => item.IsAddButton);
 
-		return new HorizontalStackLayout { Children = { thumbnail, deleteButton, addButton } };
+		return new HorizontalStackLayout { Children = { thumbnail, addButton } };
 	}
 }

@@ -27,11 +27,6 @@ public partial class CreditModalPopupViewModel : BaseViewModel
     [RelayCommand]
     private void Save()
     {
-        if (QuantityRejected < 0 || QuantityRejected > line.QuantityOrdered)
-        {
-            Service.ToastService.DisplayMessage($"Rejected quantity must be between 0 and {line.QuantityOrdered}");
-            return;
-        }
         line.QuantityRejected = QuantityRejected;
         line.QuantityAccepted = line.QuantityOrdered - QuantityRejected;
         WeakReferenceMessenger.Default.Send(new ClosePopupMessage(true));
