@@ -9,7 +9,8 @@ public sealed partial class Phone
     public const string Help = """
         tap <text> [#N]         tap a button, toolbar item, list row, tappable label/image, or the label beside a switch
         doubletap <text> [#N]   double-tap a label or image
-        type <field> <text>     type into the entry named by its placeholder or label (empty text clears)
+        type <field> <text>     type into the entry named by its placeholder or label, then Enter (empty text clears)
+        fill <field> <text>     the same without Enter
         draw                    draw a stroke on the signature pad
         answer <button|text>    answer the open alert, prompt or action sheet
         back                    the back button
@@ -34,11 +35,11 @@ public sealed partial class Phone
                 var (text, n) = m.Success ? (m.Groups[1].Value, int.Parse(m.Groups[2].Value)) : (rest, 1);
                 await (verb == "tap" ? Tap(text, n) : DoubleTap(text, n));
                 break;
-            case "type":
+            case "type" or "fill":
                 var names = await OnUi(() => Render().Fields.SelectMany(f => f.Names).ToList());
                 var name = names.Where(x => rest.StartsWith(x, StringComparison.OrdinalIgnoreCase) && (rest.Length == x.Length || rest[x.Length] == ' '))
                     .OrderByDescending(x => x.Length).FirstOrDefault() ?? throw new InvalidOperationException($"No field on the screen begins \"{rest}\".");
-                await Type(name, rest[name.Length..].Trim());
+                await Type(name, rest[name.Length..].Trim(), verb == "type");
                 break;
             case "draw": await Draw(); break;
             case "answer": await Answer(rest); break;

@@ -196,12 +196,14 @@ public sealed partial class Phone : IDisposable
     public Task Tap(string text, int n = 1) => OnUi(() => Find(text, n, false)());
     public Task DoubleTap(string text, int n = 1) => OnUi(() => Find(text, n, true)());
 
-    /// <summary>Types text into the entry (or date picker) named by its placeholder or label.</summary>
-    public Task Type(string field, string text) => OnUi(() =>
+    /// <summary>Types text into the entry (or date picker) named by its placeholder or label, then
+    /// presses Enter (an entry's Completed) unless enter is false.</summary>
+    public Task Type(string field, string text, bool enter = true) => OnUi(() =>
     {
         var f = Render().Fields.FirstOrDefault(f => f.Names.Any(x => Same(x, field)))
             ?? throw new InvalidOperationException($"No field \"{field}\" on the screen.\n{Render().Text}");
         f.Set(text);
+        if (enter) f.Enter?.Invoke();
     });
 
     /// <summary>Draws a stroke on the visible signature pad.</summary>

@@ -5,7 +5,7 @@
 //   --gps <lat,lon>|none   DEVICE_GPS      the GPS position, or none for location off; default -36.85,174.76
 //   --camera <file.jpg>    DEVICE_CAMERA   the picture the camera takes; default: a JPEG the phone generates
 //   --network on|off       DEVICE_NETWORK  network state; default on
-// Commands (one a line): tap <text> [#N], doubletap <text> [#N], type <placeholder or label> <text>,
+// Commands (one a line): tap <text> [#N], doubletap <text> [#N], type|fill <placeholder or label> <text>,
 //   draw, answer <button or text>, back, network on|off, gps <lat,lon>|none, camera <file.jpg>|generated,
 //   screen, help, quit
 using DeviceStandIn;

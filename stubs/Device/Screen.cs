@@ -12,7 +12,7 @@ namespace DeviceStandIn;
 public sealed partial class Phone
 {
     sealed record Target(string Text, bool Double, Action Act);
-    sealed record Field(string[] Names, Action<string> Set);
+    sealed record Field(string[] Names, Action<string> Set, Action? Enter = null);
 
     sealed class Snap
     {
@@ -140,7 +140,7 @@ public sealed partial class Phone
                 var shownText = iv is Entry { IsPassword: true } && !string.IsNullOrEmpty(iv.Text) ? new string('•', iv.Text.Length) : iv.Text;
                 lines.Add($"[{name}: {shownText}]{(iv.IsReadOnly ? " (read-only)" : "")}");
                 s.Fields.Add(new(Names(name, Beside(iv), Above(iv)),
-                    v => { if (iv.IsReadOnly || !iv.IsEnabled) throw new InvalidOperationException($"\"{name}\" is read-only."); iv.Text = v; }));
+                    v => { if (iv.IsReadOnly || !iv.IsEnabled) throw new InvalidOperationException($"\"{name}\" is read-only."); iv.Text = v; }, () => (iv as Entry)?.SendCompleted()));
                 return;
             case Switch sw:
                 var swt = Beside(sw) is { } swl ? Text(swl) : "switch";
