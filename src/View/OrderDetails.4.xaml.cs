@@ -272,7 +272,7 @@ public partial class OrderDetails : ContentPage
                     .ForEach(async line => await localRepository.UpdateOrder(line));
                 // New lines (adds)
                 var newLines = lines.Where(m => m.IsNewLine).ToList();
-                if (newLines.Count > 0) await localRepository.AddLinesToOrder(OrderScanResult.Text, newLines);
+                if (newLines.Count > 0) await localRepository.AddLinesToOrder(PoNumber.Text, newLines);
             } else
             {
                 await localRepository.UpdateOrderLines(lines, null);
@@ -337,6 +337,8 @@ public partial class OrderDetails : ContentPage
             MatchStatus.Text = $"Match Status: {displayPo.MatchedStatus}";
             AddLine.IsVisible = true;
             UpdateOrder.IsVisible = true;
+            lines = poLines?.ToList() ?? [];
+            matched = [];
         }
     }
 
