@@ -12,7 +12,10 @@ public class PoLookupTests : AppTest
 {
     async Task OpenHarbourview()
     {
-        await SyncRoute();
+        await SignIn();
+        await Phone.WaitFor("No Orders"); // the list has loaded: a Sync tapped while it loads is ignored
+        await Phone.Tap("Sync");
+        await Phone.WaitFor("Harbourview Cafe");
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("DRY-OIL-5"); // the order's own lines on opening
     }
@@ -75,7 +78,7 @@ public class PoLookupTests : AppTest
         await Phone.WaitFor("[Qty Ordered: 3]");
         await Phone.Tap("Submit");
         await Phone.Answer("Ok");
-        await Phone.WaitFor("Order List");
+        await Phone.WaitFor("Ponsonby Deli"); // back on the loaded list
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("NEW-1");
         Assert.Equal((10001, 3), ((await Stored("NEW-1")).DocumentId, (await Stored("NEW-1")).QuantityAccepted));
@@ -91,7 +94,7 @@ public class PoLookupTests : AppTest
         await Phone.Tap("Submit");
         await Phone.WaitFor("Changes Saved");
         await Phone.Answer("Ok");
-        await Phone.WaitFor("Order List");
+        await Phone.WaitFor("Ponsonby Deli"); // back on the loaded list
         Assert.Equal(3, (await Stored("DRY-RICE-10")).QuantityAccepted);
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("DRY-OIL-5");
@@ -101,7 +104,7 @@ public class PoLookupTests : AppTest
         await Phone.Tap("Cancel");
         await Phone.WaitFor("Changes were not saved");
         await Phone.Answer("Ok");
-        await Phone.WaitFor("Order List");
+        await Phone.WaitFor("Ponsonby Deli"); // back on the loaded list
         Assert.Equal((4, 3), ((await Stored("DRY-RICE-10")).QuantityOrdered, (await Stored("DRY-RICE-10")).QuantityAccepted));
     }
 
