@@ -1,5 +1,6 @@
 using BackOffice;
 using DeviceStandIn;
+using DrariTro.ViewModel;
 using Microsoft.Extensions.DependencyInjection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -68,7 +69,14 @@ public abstract class AppTest : IDisposable
         await Phone.Tap("Sync");
         await Phone.WaitFor("Remaining Orders: 3");
         await Phone.WaitFor("Harbourview Cafe");
+        await Until(() => !Service<DriverRoutesViewModel>().Sync_ClickedCommand.IsRunning);
         await Settle();
+    }
+
+    protected static async Task Until(Func<bool> done)
+    {
+        for (var end = DateTime.Now.AddSeconds(10); !done(); await Task.Delay(50))
+            Assert.True(DateTime.Now < end, "timed out");
     }
 
     /// <summary>Waits until the screen has been neither busy nor syncing for 150 ms: the order list

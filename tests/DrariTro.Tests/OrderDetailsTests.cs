@@ -13,19 +13,6 @@ public class OrderDetailsTests : AppTest
     static async Task<Order> Stored(int id = 10001) =>
         (await Service<DBStorageService>().GetOrdersWithLinesAsync(false)).Single(o => o.DocumentId == id);
 
-    static async Task Until(Func<bool> done)
-    {
-        for (var end = DateTime.Now.AddSeconds(10); !done(); await Task.Delay(50))
-            Assert.True(DateTime.Now < end, "timed out");
-    }
-
-    /// <summary>SyncRoute, and the sync's last steps (the server's settings) done.</summary>
-    async Task Synced()
-    {
-        await SyncRoute();
-        await Until(() => !Service<DriverRoutesViewModel>().Sync_ClickedCommand.IsRunning);
-    }
-
     async Task<string> Open(string customer = "Harbourview Cafe")
     {
         await Phone.Tap(customer);
@@ -59,7 +46,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task OpenShowsOrderAndSectionsAndDeliveredReadOnly()
     {
-        await Synced();
+        await SyncRoute();
         var screen = await Open();
         Assert.Equal(3, Vm.RemainingOrders);
         Assert.Equal(10001, Vm.Order.DocumentId);
@@ -93,7 +80,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task ArriveStoresTimeAndPositionAndASecondArriveNamesTheTime()
     {
-        await Synced();
+        await SyncRoute();
         await Open();
         await Phone.Tap("Arrive");
         var order = Vm.Order;
@@ -122,7 +109,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task TakePhotoStoresRotatedJpegAndDeleteAsksThenRemovesIt()
     {
-        await Synced();
+        await SyncRoute();
         await Service<ISecureStorageService>().Save("AutoPODImageRotation", "true");
         await Open();
         await Phone.Tap("Take Photo");
@@ -150,7 +137,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task PhotoSlotsHoldFiveAndDeleteClearsOnlyItsSlot()
     {
-        await Synced();
+        await SyncRoute();
         await Open();
         var order = Vm.Order;
         string[] Slots() => [order.PhotoImagePath1, order.PhotoImagePath2, order.PhotoImagePath3, order.PhotoImagePath4, order.PhotoImagePath5];
@@ -182,7 +169,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task CompleteDeliverySavesTheOrderDeliveredAndReturnsToTheList()
     {
-        await Synced();
+        await SyncRoute();
         await Open();
         await Deliver();
         var o = await Stored();
@@ -203,7 +190,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task CompleteDeliveryStopsAtEachMissingItemAndUnconfirmedGoods()
     {
-        await Synced();
+        await SyncRoute();
         Service<ISettingsService>().PODPhotoRequired = true;
         await Open();
         await Phone.WaitFor("Photo of Delivery (Required)");
@@ -259,7 +246,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task UndeliverReopensADeliveredOrder()
     {
-        await Synced();
+        await SyncRoute();
         await Open();
         await Deliver();
         await OpenDelivered();
@@ -278,7 +265,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task NotesPopupSavesDriverNotes()
     {
-        await Synced();
+        await SyncRoute();
         await Open();
         await Phone.Tap("Notes");
         await Phone.Type("Driver Notes", "Not this");
@@ -296,7 +283,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task CreditPopupUpdatesTheLineAndSavesIt()
     {
-        await Synced();
+        await SyncRoute();
         await Open();
         await Phone.Tap("Show Products");
         await Phone.Tap("Credit DRY-RICE-10");

@@ -12,10 +12,7 @@ public class PoLookupTests : AppTest
 {
     async Task OpenHarbourview()
     {
-        await SignIn();
-        await Phone.WaitFor("No Orders"); // the list has loaded: a Sync tapped while it loads is ignored
-        await Phone.Tap("Sync");
-        await Phone.WaitFor("Harbourview Cafe");
+        await SyncRoute();
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("DRY-OIL-5"); // the order's own lines on opening
     }
