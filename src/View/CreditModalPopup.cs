@@ -1,6 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using CommunityToolkit.Mvvm.Messaging;
-using DrariTro.Messages;
 using DrariTro.ViewModel;
 
 namespace DrariTro.View;
@@ -11,11 +9,7 @@ public class CreditModalPopup : Popup
 	public CreditModalPopup(CreditModalPopupViewModel viewModel)
 	{
 		BindingContext = viewModel;
-		WeakReferenceMessenger.Default.Register<ClosePopupMessage>(this, (popup, message) =>
-		{
-			WeakReferenceMessenger.Default.Unregister<ClosePopupMessage>(popup);
-			((Popup)popup).Close(message.Result);
-		});
+		TemperaturePopup.CloseOnMessage(this);
 
 		var description = new Label();
 		description.SetBinding(Label.TextProperty, nameof(CreditModalPopupViewModel.Description));

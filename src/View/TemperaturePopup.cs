@@ -11,11 +11,7 @@ public class TemperaturePopup : Popup
 	public TemperaturePopup(TemperaturePopupViewModel viewModel)
 	{
 		BindingContext = viewModel;
-		WeakReferenceMessenger.Default.Register<ClosePopupMessage>(this, (popup, message) =>
-		{
-			WeakReferenceMessenger.Default.Unregister<ClosePopupMessage>(popup);
-			((Popup)popup).Close(message.Result);
-		});
+		TemperaturePopup.CloseOnMessage(this);
 
 		var start = new Entry { Placeholder = "Start Temperature", Keyboard = Keyboard.Numeric };
 		start.SetBinding(Entry.TextProperty, nameof(TemperaturePopupViewModel.StartTemperature), converter: new ReadingConverter());
@@ -42,6 +38,14 @@ public class TemperaturePopup : Popup
 			}
 		};
 	}
+
+	/// <summary>Closes the popup with the result of the next ClosePopupMessage its view model sends.</summary>
+	internal static void CloseOnMessage(Popup popup) =>
+		WeakReferenceMessenger.Default.Register<ClosePopupMessage>(popup, (recipient, message) =>
+		{
+			WeakReferenceMessenger.Default.Unregister<ClosePopupMessage>(recipient);
+			((Popup)recipient).Close(message.Result);
+		});
 
 	internal static Button Button(string text, string command)
 	{
