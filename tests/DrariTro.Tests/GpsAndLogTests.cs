@@ -54,7 +54,7 @@ public class GpsAndLogTests : AppTest
 
         SettingsService.SetSetting("GPSStopHour", "24");
         await Shell.Current.Dispatcher.DispatchAsync(gps.CheckAndEnableGPSSetting);
-        for (int i = 0; i < 100 && (await db.GetGPSLogs()).Count == 0; i++) await Task.Delay(50);
+        await Until(() => db.GetGPSLogs().Result.Count > 0);
         var row = Assert.Single(await db.GetGPSLogs());
         Assert.Equal((-41.29, 174.78), (row.Latitude, row.Longitude));
 
@@ -65,7 +65,7 @@ public class GpsAndLogTests : AppTest
         Assert.Empty(await db.GetGPSLogs());
         Assert.Contains(Directory.GetFiles(BackOfficeHost.Received, "gps-*.json"), f => File.ReadAllText(f).Contains("-41.29"));
         // The back office's settings, applied at the end of the sync, turn tracking off.
-        for (int i = 0; i < 100 && gps.IsTracking; i++) await Task.Delay(50);
+        await Until(() => !gps.IsTracking);
         Assert.False(gps.IsTracking || Running);
     }
 

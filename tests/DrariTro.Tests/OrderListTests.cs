@@ -164,7 +164,7 @@ public class OrderListTests : AppTest
 
     async Task WaitClosed()
     {
-        for (int i = 0; i < 100 && Phone.Screen().Contains("--- popup ---"); i++) await Task.Delay(20);
+        await Until(() => !Phone.Screen().Contains("--- popup ---"));
         Assert.DoesNotContain("--- popup ---", Phone.Screen());
     }
 

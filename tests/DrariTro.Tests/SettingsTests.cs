@@ -111,7 +111,7 @@ public class SettingsTests : AppTest
         await Phone.Answer("OK");
         // The clearing itself is logged once the alert is answered.
         var log = LoggingService.LogFilePath;
-        for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("Log Cleared")); i++) await Task.Delay(50);
+        await Until(() => File.Exists(log) && File.ReadAllText(log).Contains("Log Cleared"));
         Assert.DoesNotContain("Driver note", File.ReadAllText(log));
     }
 
@@ -207,7 +207,7 @@ public class SettingsTests : AppTest
         await Phone.Tap("Settings");
         await Phone.Tap("Reset GPS Service");
         // Each start logs a position at once: the one at app start and the one after the reset.
-        for (int i = 0; i < 100 && (await db.GetGPSLogs()).Count < 2; i++) await Task.Delay(50);
+        await Until(() => db.GetGPSLogs().Result.Count >= 2);
         Assert.Equal(2, (await db.GetGPSLogs()).Count);
         SettingsService.SetSetting("GPSTrackingEnabled", "false");
         await Phone.Tap("Reset GPS Service");
