@@ -134,7 +134,7 @@ public class TokenService
 				keyValues.Add("password", password);
 				keyValues.Add("grant_type", "password");
 
-				var content = new StringContent(keyValues.ToString(), Encoding.UTF8, "application/json");
+				var content = new StringContent(keyValues.ToString(), Encoding.UTF8, "application/x-www-form-urlencoded");
 				var baseAddress = new Uri(host);
 				var absoluteUrl = new Uri(baseAddress, tokenEndpoint);
 

@@ -847,9 +847,7 @@ namespace DrariTro.Services
                     ToastService.DisplaySnackMessage("Error Syncing Logger Info - Please inform your supervisor", 1, 3);
                 }
 
-                // Reached on both success and failure status, so callers cannot tell a failed log
-                // upload from a successful one.
-                return true;
+                return response.IsSuccessStatusCode;
             }
             else
             {

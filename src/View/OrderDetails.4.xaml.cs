@@ -238,7 +238,7 @@ public partial class OrderDetails : ContentPage
         if (needsUpdate)
         {
             
-            LocalRepository localRepository = new LocalRepository();
+            using LocalRepository localRepository = new LocalRepository();
             // With needsUpdate set, lines and matched are still passed to UpdateOrderLines, each
             // with null as the second argument.
             await localRepository.UpdateOrderLines(lines, null);
@@ -262,14 +262,14 @@ public partial class OrderDetails : ContentPage
         if (needsUpdate)
         {
             
-            LocalRepository localRepository = new LocalRepository();
+            using LocalRepository localRepository = new LocalRepository();
             // The repository calls here run when some line is new or existing; with none, the
-            // edits are put back and the user is told they were not saved.
+            // edits are put back, the user is told they were not saved and the page is left.
             if (lines.Any(l => l.IsNewLine || l.IsExistingLine))
             {
                 // Existing lines (updates)
-                lines.Where(m => m.IsExistingLine).ToList()
-                    .ForEach(async line => await localRepository.UpdateOrder(line));
+                foreach (var line in lines.Where(m => m.IsExistingLine).ToList())
+                    await localRepository.UpdateOrder(line);
                 // New lines (adds)
                 var newLines = lines.Where(m => m.IsNewLine).ToList();
                 if (newLines.Count > 0) await localRepository.AddLinesToOrder(PoNumber.Text, newLines);
@@ -278,10 +278,12 @@ public partial class OrderDetails : ContentPage
                 await localRepository.UpdateOrderLines(lines, null);
                 await localRepository.UpdateOrderLines(matched, null);
                 await DisplayAlertAsync("Update Order", "Changes were not saved", "Ok");
+                await App.AppShell!.GoToAsync("//Orders");
+                return;
             }
         }
-        // This alert is shown on every path through the handler, including when needsUpdate is
-        // false and nothing was written.
+        // This alert is shown when the changes were written, and when needsUpdate is false and
+        // nothing was written.
         await DisplayAlertAsync("Update Order", "Changes Saved", "Ok");
         App.AppShell!.GoToAsync("//Orders");
     }

@@ -677,7 +677,7 @@ public partial class DriverRoutesViewModel : BaseViewModel
         var options = new MapLaunchOptions
         {
             Name = order.CustomerName,
-            NavigationMode = NavigationMode.Transit,
+            NavigationMode = NavigationMode.Driving,
         };
 
         // Failure to launch a maps app is shown to the driver instead of being thrown.

@@ -231,8 +231,10 @@ namespace DrariTro.ViewModel
                 
                 RemovePhotoPath(path);
 
-                // Remove image
+                // Remove image; the slots are written again from the photos left, so none is empty
+                // before a filled one.
                 Photos.Remove(image);
+                UpdateOrderInfo();
             }
 			
 			return true;
@@ -319,7 +321,7 @@ namespace DrariTro.ViewModel
             foreach (var line in drawingLines)
             {
                 // Each stroke becomes one polyline of "x,y" pairs separated by spaces.
-                string points = string.Join(" ", line.Points.Select(p => $"{p.X},{p.Y}"));
+                string points = string.Join(" ", line.Points.Select(p => FormattableString.Invariant($"{p.X},{p.Y}")));
                 svgBuilder.AppendLine($"<polyline points=\"{points}\" stroke=\"black\" stroke-width=\"4\" fill=\"none\" />");
             }
 
@@ -369,9 +371,7 @@ namespace DrariTro.ViewModel
 				base64String = base64String.Replace(base64pngPrefix, string.Empty);
 
                 byte[] imageBytes = Convert.FromBase64String(base64String);
-				var memoryStream = new MemoryStream(imageBytes);
-				
-				PNGSource =  ImageSource.FromStream(() => memoryStream);
+				PNGSource =  ImageSource.FromStream(() => new MemoryStream(imageBytes));
 
 			}
 			catch (Exception ex)
@@ -455,8 +455,9 @@ namespace DrariTro.ViewModel
 			HasArrived = true;
             
 			LoggingService.LogInfo("Arrive button clicked");
-            // Check if order already marked as arrived
-			if (Order.ArrivedTime != DateTime.MinValue)
+            // Check if order already marked as arrived; an arrival whose GPS lookup failed may be
+            // pressed again to record its position, keeping its first time.
+			if (Order.ArrivedTime != DateTime.MinValue && Order.ArrivedGPSCoords != null)
 			{
 				LoggingService.LogInfo("Order already marked as arrived");
 				ToastService.DisplaySnackMessage($"You already marked this as arrived at {Order.ArrivedTime:HH:mm:ss}");
@@ -464,7 +465,8 @@ namespace DrariTro.ViewModel
 			}
 
 			LoggingService.LogInfo("Marking order as arrived");
-			Order.ArrivedTime = DateTime.Now;
+			if (Order.ArrivedTime == DateTime.MinValue)
+				Order.ArrivedTime = DateTime.Now;
 
             LoggingService.LogInfo("Getting GPS Location on arrival");
             var gpsService = new DrariTro.Service.GPSService();
@@ -477,7 +479,7 @@ namespace DrariTro.ViewModel
 			}
 			LoggingService.LogInfo("GPS Location obtained on arrival");
 			// Stored as "latitude|longitude", e.g. "-33.8|151.2".
-			Order.ArrivedGPSCoords = currentLocation.Latitude.ToString() + "|" + currentLocation.Longitude.ToString();
+			Order.ArrivedGPSCoords = currentLocation.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + currentLocation.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		int _remainingOrders;
@@ -697,7 +699,8 @@ namespace DrariTro.ViewModel
                 using var outputStream = new MemoryStream();
 
                 
-                rotated=ResizeHelper(rotated);
+                using (var fullSize = rotated)
+                    rotated = ResizeHelper(fullSize);
                    
                 
 
@@ -969,6 +972,10 @@ namespace DrariTro.ViewModel
 				{
 					return;
 				}
+			}
+			else
+			{
+				return;
 			}
 
 			// Replace line in order

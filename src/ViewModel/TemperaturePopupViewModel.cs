@@ -39,7 +39,7 @@ namespace DrariTro.ViewModel
                     await secureStorageService.Save(startTempKey, StartTemperature.ToString()!);
                     // The date is only stored alongside a start reading, in the same dd/MM/yyyy
                     // form that LoadData parses back.
-                    await secureStorageService.Save(temperatureDateKey, TemperatureDate.ToString("dd/MM/yyyy"));
+                    await secureStorageService.Save(temperatureDateKey, TemperatureDate.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture));
                  }
                 if (EndTemperature.ToString() == "" || !EndTemperature.HasValue)
                     secureStorageService.Delete(endTempKey);

@@ -4,7 +4,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Web;
 
 namespace BackOffice;
 
@@ -57,10 +56,10 @@ public static class BackOfficeServer
             await next();
         });
 
-        // The app sends form-url-encoded text labelled application/json, so parse the raw body.
+        // An OAuth password grant: the credentials come as a form, as application/x-www-form-urlencoded.
         app.MapPost("/token", async (HttpRequest r) =>
         {
-            var form = HttpUtility.ParseQueryString(await Body(r));
+            var form = r.HasFormContentType ? await r.ReadFormAsync() : FormCollection.Empty;
             var ok = form["grant_type"] == "password" && Read<List<User>>("users.json").Any(u =>
                 string.Equals(u.UserName, form["username"], StringComparison.OrdinalIgnoreCase) && u.Password == form["password"]);
             if (!ok)

@@ -192,6 +192,7 @@ static class Essentials
         Task<bool> Open(MapLaunchOptions o, string where)
         {
             where = string.IsNullOrEmpty(o?.Name) ? where : $"{o.Name} ({where})";
+            if (o is { NavigationMode: not NavigationMode.None }) where += $", {o.NavigationMode} directions";
             lock (phone.MapsOpened) phone.MapsOpened.Add(where);
             phone.Say("Maps: " + where);
             return Task.FromResult(true);

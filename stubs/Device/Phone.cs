@@ -212,7 +212,7 @@ public sealed partial class Phone : IDisposable
         var pad = Render().Pad ?? throw new InvalidOperationException("No signature pad on the screen.");
         var k = pad.Lines.Count * 7;
         var line = new DrawingLine();
-        foreach (var (x, y) in new[] { (10, 40), (30, 10), (50, 45), (70, 15), (90, 40) }) line.Points.Add(new(x + k, y));
+        foreach (var (x, y) in new (float, float)[] { (10.5f, 40), (30, 10.25f), (50, 45), (70, 15), (90, 40) }) line.Points.Add(new(x + k, y));
         pad.Lines.Add(line);
     });
 

@@ -35,7 +35,14 @@ public abstract class AppTest : IDisposable
 {
     protected Phone Phone = Phone.Start();
 
-    public void Dispose() => Phone.Stop();
+    public void Dispose()
+    {
+        Phone.Stop();
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
+    }
+
+    /// <summary>The phone's language from now on: "de-DE" writes 1,5 and 14.12.2026.</summary>
+    protected static void Culture(string name) => System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new(name);
 
     protected static T Service<T>() => App.Services.GetRequiredService<T>();
 

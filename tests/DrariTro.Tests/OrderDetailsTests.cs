@@ -80,6 +80,7 @@ public class OrderDetailsTests : AppTest
     [Fact]
     public async Task ArriveStoresTimeAndPositionAndASecondArriveNamesTheTime()
     {
+        Culture("de-DE");
         await SyncRoute();
         await Open();
         await Phone.Tap("Arrive");
@@ -102,8 +103,18 @@ public class OrderDetailsTests : AppTest
         await Open("Ponsonby Deli");
         await Phone.Tap("Arrive");
         await Phone.WaitFor("Unable to get current location");
-        Assert.NotEqual(DateTime.MinValue, Vm.Order.ArrivedTime);
-        Assert.Null(Vm.Order.ArrivedGPSCoords);
+        order = Vm.Order;
+        var arrived = order.ArrivedTime;
+        Assert.NotEqual(DateTime.MinValue, arrived);
+        Assert.Null(order.ArrivedGPSCoords);
+        // Pressed again with the GPS back, the position is recorded and the first time kept.
+        Phone.Gps = "-36.86,174.77";
+        await Phone.Tap("Details");
+        await Until(() => Shell.Current.Navigation.NavigationStack.Count == 4);
+        await Phone.Back();
+        await Phone.Tap("Arrive");
+        await Until(() => order.ArrivedGPSCoords != null);
+        Assert.Equal(("-36.86|174.77", arrived), (order.ArrivedGPSCoords, order.ArrivedTime));
     }
 
     [Fact]
@@ -135,7 +146,7 @@ public class OrderDetailsTests : AppTest
     }
 
     [Fact]
-    public async Task PhotoSlotsHoldFiveAndDeleteClearsOnlyItsSlot()
+    public async Task PhotoSlotsHoldFiveAndDeleteMovesTheNextPhotosUp()
     {
         await SyncRoute();
         await Open();
@@ -154,15 +165,15 @@ public class OrderDetailsTests : AppTest
             Assert.Equal(new SKSizeI(1024, 768), codec.Info.Size); // not turned without AutoPODImageRotation "true"
         Assert.DoesNotContain("(Add Photo)", Phone.Screen());
 
-        await Phone.Tap(Path.GetFileName(slots[1]));
+        await Phone.Tap(Path.GetFileName(slots[0]));
         await Phone.WaitFor("Delete Photo?");
         await Phone.Answer("Yes");
         await Phone.WaitFor("(Add Photo)");
-        Assert.False(File.Exists(slots[1]));
-        Assert.Equal([slots[0], null, slots[2], slots[3], slots[4]], Slots());
+        Assert.False(File.Exists(slots[0]));
+        Assert.Equal([slots[1], slots[2], slots[3], slots[4], null], Slots()); // slot 1, which a required photo needs, is filled
 
-        await TakePhoto(); // slots are written again from the photos in order
-        Assert.Equal([slots[0], slots[2], slots[3], slots[4]], Slots()[..4]);
+        await TakePhoto();
+        Assert.Equal([slots[1], slots[2], slots[3], slots[4]], Slots()[..4]);
         Assert.True(File.Exists(order.PhotoImagePath5));
     }
 
@@ -171,7 +182,12 @@ public class OrderDetailsTests : AppTest
     {
         await SyncRoute();
         await Open();
-        await Deliver();
+        await Phone.Type("Received By", "Ann");
+        await Phone.Type("Cash On Delivery", "12.5");
+        await Phone.Draw();
+        Culture("de-DE"); // the signature's SVG keeps its decimal points
+        await Phone.Tap("Complete Delivery");
+        await Phone.WaitFor("Order List");
         var o = await Stored();
         Assert.True(o.Delivered && o.Updated);
         Assert.Equal("Ann", o.ReceivedBy);
@@ -180,7 +196,7 @@ public class OrderDetailsTests : AppTest
         Assert.StartsWith("data:image/png;base64,", o.SignatureSVG);
         using (var png = SKBitmap.Decode(Convert.FromBase64String(o.SignatureSVG["data:image/png;base64,".Length..])))
             Assert.Equal((450, 120), (png.Width, png.Height));
-        Assert.Contains("<polyline points=\"10,40 30,10 50,45 70,15 90,40\"", o.TempSVG);
+        Assert.Contains("<polyline points=\"10.5,40 30,10.25 50,45 70,15 90,40\"", o.TempSVG);
         await Phone.WaitFor("Remaining Orders: 2");
         Assert.DoesNotContain("Harbourview Cafe", Phone.Screen());
         await Phone.Tap("Show Delivered Orders");
@@ -287,6 +303,9 @@ public class OrderDetailsTests : AppTest
         await Open();
         await Phone.Tap("Show Products");
         await Phone.Tap("Credit DRY-RICE-10");
+        await Phone.Type("Quantity Rejected", "2");
+        await Phone.Back(); // dismissed: nothing is saved
+        await Phone.Tap("Credit DRY-RICE-10");
         await Phone.WaitFor("DRY-RICE-10 Jasmine Rice 10kg (ordered 4)");
         await Phone.Type("Quantity Rejected", "1");
         await Phone.Tap("Save");
@@ -294,5 +313,6 @@ public class OrderDetailsTests : AppTest
         var line = (await Stored()).Lines.Single(l => l.LineId == 1001);
         Assert.Equal((1, 3), (line.QuantityRejected, line.QuantityAccepted));
         Assert.Contains("Jasmine Rice 10kg | (Credit DRY-RICE-10) | Accepted: 3 | Rejected: 1", Phone.Screen());
+        Assert.Single(Phone.Messages, m => m.Contains("Credit Saved"));
     }
 }

@@ -134,11 +134,12 @@ public class OrderListTests : AppTest
         Assert.Contains("=== < Order List ===", screen);
         await Phone.Type("Start Temperature", "4");
         await Phone.Type("End Temperature", "-18");
+        Culture("de-DE"); // the stored date is read back as dd/MM/yyyy whatever the language
         await Phone.Tap("Save");
         await WaitClosed();
         Assert.Equal("4", await Storage.Get("StartTemperature"));
         Assert.Equal("-18", await Storage.Get("EndTemperature"));
-        Assert.Equal(DateTime.Now.ToString("dd/MM/yyyy"), await Storage.Get("TemperatureDate"));
+        Assert.Equal(DateTime.Now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), await Storage.Get("TemperatureDate"));
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("Order Details");
         await Phone.Back();
@@ -192,6 +193,7 @@ public class OrderListTests : AppTest
         await Phone.Tap("navigation.svg", 3);
         await Phone.WaitFor("Maps:");
         Assert.StartsWith("Newmarket Grill (7 Broadway", Assert.Single(Phone.MapOpenings));
+        Assert.EndsWith(", Driving directions", Phone.MapOpenings[0]);
     }
 
     [Fact]

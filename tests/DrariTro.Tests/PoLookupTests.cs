@@ -106,6 +106,40 @@ public class PoLookupTests : AppTest
     }
 
     [Fact]
+    public async Task ATypedPoNumberAfterAScanEditsItsOwnLines()
+    {
+        await OpenHarbourview();
+        await Phone.Type("PO Number", "4500123,NEW-1,New Thing,3");
+        await Phone.WaitFor("NEW-1 New Thing 3");
+        await Phone.Type("PO Number", "4500124");
+        await Phone.WaitFor("DRY-TOM-3");
+        await Phone.Tap("Edit Order: Off");
+        await Phone.Type("Qty Accepted", "3"); // the first line of 4500124
+        await Phone.Tap("Submit");
+        await Phone.WaitFor("Changes Saved");
+        await Phone.Answer("Ok");
+        await Phone.WaitFor("Ponsonby Deli");
+        Assert.Null(await Stored("NEW-1"));
+        Assert.Equal(3, (await Stored("DRY-PASTA-5")).QuantityAccepted);
+    }
+
+    [Fact]
+    public async Task EditsLeftBehindByAScanAreOnlyToldNotSaved()
+    {
+        await OpenHarbourview();
+        await Phone.Tap("Edit Order: Off");
+        await Phone.Type("Qty Accepted", "3");
+        await Phone.Type("PO Number", "4500123,DRY-RICE-10,x,4"); // no new line to submit
+        await Phone.WaitFor("Match Status: Partially Matched");
+        await Phone.Tap("Submit");
+        await Phone.WaitFor("Changes were not saved");
+        await Phone.Answer("Ok");
+        await Phone.WaitFor("Ponsonby Deli");
+        Assert.DoesNotContain(Phone.Messages, m => m.Contains("Changes Saved"));
+        Assert.Equal(4, (await Stored("DRY-RICE-10")).QuantityAccepted);
+    }
+
+    [Fact]
     public async Task FindItemsFiltersByCodeOrDescription()
     {
         await OpenHarbourview();
