@@ -43,12 +43,23 @@ static class Essentials
     static void Set(Type type, object impl) =>
         (type.GetMethod("SetDefault", Hidden) ?? type.GetMethod("SetCurrent", Hidden))!.Invoke(null, [impl]);
 
-    /// <summary>Strings in a JSON file in the data folder, written on every change.</summary>
+    /// <summary>Strings in a JSON file in the data folder, replaced whole on every change, as flash
+    /// storage does, so a phone started on the same folder never reads half a file.</summary>
     class Store(string path)
     {
         protected readonly Dictionary<string, string> Values =
             File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))! : new();
-        protected T Change<T>(Func<T> change) { lock (Values) { var r = change(); File.WriteAllText(path, JsonSerializer.Serialize(Values)); return r; } }
+        protected T Change<T>(Func<T> change)
+        {
+            lock (Values)
+            {
+                var r = change();
+                var written = path + "." + Guid.NewGuid().ToString("N");
+                File.WriteAllText(written, JsonSerializer.Serialize(Values));
+                File.Move(written, path, true);
+                return r;
+            }
+        }
         protected string? Read(string key) { lock (Values) return Values.GetValueOrDefault(key); }
     }
 

@@ -86,12 +86,12 @@ public abstract class AppTest : IDisposable
             Assert.True(DateTime.Now < end, "timed out");
     }
 
-    /// <summary>Waits until the screen has been neither busy nor syncing for 150 ms: the order list
+    /// <summary>Waits until the screen has been neither busy nor syncing for 400 ms: the order list
     /// loads on appearing and again on Loaded (each 50 ms later), and ignores Sync while it loads.</summary>
     protected async Task Settle()
     {
         var end = DateTime.UtcNow.AddSeconds(10);
-        for (var quiet = DateTime.UtcNow; DateTime.UtcNow - quiet < TimeSpan.FromMilliseconds(150) && DateTime.UtcNow < end; await Task.Delay(20))
+        for (var quiet = DateTime.UtcNow; DateTime.UtcNow - quiet < TimeSpan.FromMilliseconds(400) && DateTime.UtcNow < end; await Task.Delay(20))
             if (Phone.Screen() is var screen && (screen.Contains("(busy") || screen.Contains("[Sync (disabled)]")))
                 quiet = DateTime.UtcNow;
     }

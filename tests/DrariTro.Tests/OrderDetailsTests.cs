@@ -15,6 +15,7 @@ public class OrderDetailsTests : AppTest
 
     async Task<string> Open(string customer = "Harbourview Cafe")
     {
+        await Settle();
         await Phone.Tap(customer);
         return await Phone.WaitFor("(Notes)");
     }

@@ -76,6 +76,7 @@ public class PoLookupTests : AppTest
         await Phone.Tap("Submit");
         await Phone.Answer("Ok");
         await Phone.WaitFor("Ponsonby Deli"); // back on the loaded list
+        await Settle();
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("NEW-1");
         Assert.Equal((10001, 3), ((await Stored("NEW-1")).DocumentId, (await Stored("NEW-1")).QuantityAccepted));
@@ -92,6 +93,7 @@ public class PoLookupTests : AppTest
         await Phone.WaitFor("Changes Saved");
         await Phone.Answer("Ok");
         await Phone.WaitFor("Ponsonby Deli"); // back on the loaded list
+        await Settle();
         Assert.Equal(3, (await Stored("DRY-RICE-10")).QuantityAccepted);
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("DRY-OIL-5");
