@@ -20,11 +20,12 @@ public class OrderDetailsTests : AppTest
         return await Phone.WaitFor("(Notes)");
     }
 
-    async Task Deliver()
+    async Task Deliver(string culture = null)
     {
         await Phone.Type("Received By", "Ann");
         await Phone.Type("Cash On Delivery", "12.5");
         await Phone.Draw();
+        if (culture != null) Culture(culture); // the phone's language when the delivery is completed
         await Phone.Tap("Complete Delivery");
         await Phone.WaitFor("Delivery Complete");
         await Phone.WaitFor("Order List");
@@ -86,14 +87,18 @@ public class OrderDetailsTests : AppTest
         await Open();
         await Phone.Tap("Arrive");
         var order = Vm.Order;
+        async Task Reappear() // back from Details
+        {
+            await Phone.Tap("Details");
+            await Until(() => Shell.Current.Navigation.NavigationStack.Count == 4);
+            await Phone.Back();
+        }
         await Until(() => order.ArrivedGPSCoords != null);
         Assert.Equal("-36.85|174.76", order.ArrivedGPSCoords);
         Assert.InRange(order.ArrivedTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
         Assert.DoesNotContain("(Arrive)", Phone.Screen());
-        // The page resets when it shows again (back from Details), and Arrive is offered again.
-        await Phone.Tap("Details");
-        await Until(() => Shell.Current.Navigation.NavigationStack.Count == 4);
-        await Phone.Back();
+        // The page resets when it shows again, and Arrive is offered again.
+        await Reappear();
         await Phone.WaitFor("(Arrive)");
         await Phone.Tap("Arrive");
         await Phone.WaitFor($"You already marked this as arrived at {order.ArrivedTime:HH:mm:ss}");
@@ -110,9 +115,7 @@ public class OrderDetailsTests : AppTest
         Assert.Null(order.ArrivedGPSCoords);
         // Pressed again with the GPS back, the position is recorded and the first time kept.
         Phone.Gps = "-36.86,174.77";
-        await Phone.Tap("Details");
-        await Until(() => Shell.Current.Navigation.NavigationStack.Count == 4);
-        await Phone.Back();
+        await Reappear();
         await Phone.Tap("Arrive");
         await Until(() => order.ArrivedGPSCoords != null);
         Assert.Equal(("-36.86|174.77", arrived), (order.ArrivedGPSCoords, order.ArrivedTime));
@@ -183,12 +186,7 @@ public class OrderDetailsTests : AppTest
     {
         await SyncRoute();
         await Open();
-        await Phone.Type("Received By", "Ann");
-        await Phone.Type("Cash On Delivery", "12.5");
-        await Phone.Draw();
-        Culture("de-DE"); // the signature's SVG keeps its decimal points
-        await Phone.Tap("Complete Delivery");
-        await Phone.WaitFor("Order List");
+        await Deliver("de-DE"); // the signature's SVG keeps its decimal points
         var o = await Stored();
         Assert.True(o.Delivered && o.Updated);
         Assert.Equal("Ann", o.ReceivedBy);

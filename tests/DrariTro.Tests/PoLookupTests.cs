@@ -17,6 +17,14 @@ public class PoLookupTests : AppTest
         await Phone.WaitFor("DRY-OIL-5"); // the order's own lines on opening
     }
 
+    /// <summary>Answers the page's last alert and waits for the order list it goes back to.</summary>
+    async Task BackOnTheList()
+    {
+        await Phone.Answer("Ok");
+        await Phone.WaitFor("Ponsonby Deli");
+        await Settle();
+    }
+
     async Task<Line> Stored(string code) =>
         (await Service<DBStorageService>().GetOrdersWithLinesAsync(false)).SelectMany(o => o.Lines).FirstOrDefault(l => l.ProductCode == code);
 
@@ -74,9 +82,7 @@ public class PoLookupTests : AppTest
         await Phone.Tap("Edit Order: Off");
         await Phone.WaitFor("[Qty Ordered: 3]");
         await Phone.Tap("Submit");
-        await Phone.Answer("Ok");
-        await Phone.WaitFor("Ponsonby Deli"); // back on the loaded list
-        await Settle();
+        await BackOnTheList();
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("NEW-1");
         Assert.Equal((10001, 3), ((await Stored("NEW-1")).DocumentId, (await Stored("NEW-1")).QuantityAccepted));
@@ -91,9 +97,7 @@ public class PoLookupTests : AppTest
         await Phone.Type("Qty Accepted", "3");
         await Phone.Tap("Submit");
         await Phone.WaitFor("Changes Saved");
-        await Phone.Answer("Ok");
-        await Phone.WaitFor("Ponsonby Deli"); // back on the loaded list
-        await Settle();
+        await BackOnTheList();
         Assert.Equal(3, (await Stored("DRY-RICE-10")).QuantityAccepted);
         await Phone.Tap("Harbourview Cafe");
         await Phone.WaitFor("DRY-OIL-5");
@@ -102,8 +106,7 @@ public class PoLookupTests : AppTest
         await Phone.Type("Qty Ordered", "9");
         await Phone.Tap("Cancel");
         await Phone.WaitFor("Changes were not saved");
-        await Phone.Answer("Ok");
-        await Phone.WaitFor("Ponsonby Deli"); // back on the loaded list
+        await BackOnTheList();
         Assert.Equal((4, 3), ((await Stored("DRY-RICE-10")).QuantityOrdered, (await Stored("DRY-RICE-10")).QuantityAccepted));
     }
 
@@ -119,8 +122,7 @@ public class PoLookupTests : AppTest
         await Phone.Type("Qty Accepted", "3"); // the first line of 4500124
         await Phone.Tap("Submit");
         await Phone.WaitFor("Changes Saved");
-        await Phone.Answer("Ok");
-        await Phone.WaitFor("Ponsonby Deli");
+        await BackOnTheList();
         Assert.Null(await Stored("NEW-1"));
         Assert.Equal(3, (await Stored("DRY-PASTA-5")).QuantityAccepted);
     }
@@ -135,8 +137,7 @@ public class PoLookupTests : AppTest
         await Phone.WaitFor("Match Status: Partially Matched");
         await Phone.Tap("Submit");
         await Phone.WaitFor("Changes were not saved");
-        await Phone.Answer("Ok");
-        await Phone.WaitFor("Ponsonby Deli");
+        await BackOnTheList();
         Assert.DoesNotContain(Phone.Messages, m => m.Contains("Changes Saved"));
         Assert.Equal(4, (await Stored("DRY-RICE-10")).QuantityAccepted);
     }
