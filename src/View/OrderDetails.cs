@@ -13,6 +13,10 @@ using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui;
+using CommunityToolkit.Maui.Alerts;
+using CommunityToolkit.Maui.Core;
+using Microsoft.Maui.Storage;
+using DrariTro.Service;
 
 namespace DrariTro.View;
 

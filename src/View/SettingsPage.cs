@@ -16,7 +16,6 @@ using static Android.Graphics.Bitmap;
 
 namespace DrariTro.View;
 
-[XamlFilePath("View\\SettingsPage.xaml")]
 public partial class SettingsPage : Microsoft.Maui.Controls.ContentPage
 {
     private CancellationTokenSource _cancelTokenSource;
