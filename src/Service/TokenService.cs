@@ -160,8 +160,8 @@ public class TokenService
 							// Stored in a fixed local-time format that HasToken reads back with
 							// DateTime.Parse; e.g. expires_in 86400 at 2024/01/01 08:00:00 gives
 							// 2024/01/02 08:00:00.
-							string bearerExpiryExpiry = currentDateTime.ToString("yyyy/MM/dd HH:mm:ss");
-							await this.secureStorageService.Save("Token_Expiry", bearerExpiryExpiry);
+							string tokenExpiry = currentDateTime.ToString("yyyy/MM/dd HH:mm:ss");
+							await this.secureStorageService.Save("Token_Expiry", tokenExpiry);
 						}
 						await this.secureStorageService.Save("Token", json.access_token.ToString());
 						// The login is upper-cased before saving, so AutomaticSignIn later signs

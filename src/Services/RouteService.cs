@@ -46,9 +46,9 @@ namespace DrariTro.Services
         string hostKey = "Host";
         string guidKey = "GUID";
 
-        public RouteService( DBStorageService dBStorageService,  IHttpClientFactory httpClientFactory)
+        public RouteService( DBStorageService dbStorageService,  IHttpClientFactory httpClientFactory)
         {
-            _dbStorageService = dBStorageService;
+            _dbStorageService = dbStorageService;
             _httpClientFactory = httpClientFactory;
         }
 
@@ -443,14 +443,14 @@ namespace DrariTro.Services
 
             // A device id is created once and persisted, so the same id is reported on every later
             // call until secure storage is cleared.
-            var gUID = await secureStorageService.Get(guidKey);
+            var guid = await secureStorageService.Get(guidKey);
 
-            if (string.IsNullOrEmpty(gUID))
+            if (string.IsNullOrEmpty(guid))
             {
                 // Generated and saved before the post, so the id persists even if this upload
                 // fails.
-                gUID = Guid.NewGuid().ToString();
-                await secureStorageService.Save(guidKey, gUID);
+                guid = Guid.NewGuid().ToString();
+                await secureStorageService.Save(guidKey, guid);
             }
             
             var endpoint = "/api/DeviceLog/";
@@ -467,7 +467,7 @@ namespace DrariTro.Services
             var deviceLog = new Model.DeviceLog
             {
                 UserEmailAddress = userEmailAddress,
-                DeviceId = gUID,
+                DeviceId = guid,
                 DateStamp =  DateOnly.FromDateTime(DateTime.Now),
                 TimeStamp = TimeOnly.FromDateTime(DateTime.Now),
                 DeviceName = DeviceInfo.Name,
@@ -658,43 +658,43 @@ namespace DrariTro.Services
             
             // Each order's photo paths are read by reflection from properties whose names start
             // with "PhotoImagePath", so adding such a property to Order adds it to the upload.
-            foreach (var Order in orderList)
+            foreach (var order in orderList)
             {
                 // Get a list of All OrderPODImages for this Order that have a value, regardless of the 'state'
                 var AllOrderPODImages = typeof(Model.Order)
                     .GetProperties()
-                    .Where(p => p.Name.StartsWith("PhotoImagePath") && p.GetValue(Order) != null)
-                    .Select(p => p.GetValue(Order)?.ToString())
+                    .Where(p => p.Name.StartsWith("PhotoImagePath") && p.GetValue(order) != null)
+                    .Select(p => p.GetValue(order)?.ToString())
                     .Where(path => !string.IsNullOrEmpty(path))
                     .ToList();
                 
                 if (AllOrderPODImages != null && AllOrderPODImages.Count > 0)
                 {
-                    statusCallback?.Invoke($"Uploading {AllOrderPODImages.Count} image(s) for Order: {Order.DocumentId}");
+                    statusCallback?.Invoke($"Uploading {AllOrderPODImages.Count} image(s) for Order: {order.DocumentId}");
                     
                     foreach (var imagePath in AllOrderPODImages)
                     {
                         // Only the file name is sent, which must match the multipart file name set
                         // in UploadImageAsync for the server to pair them.
                         json.Add(new JsonObject {
-                            ["DocumentId"] = Order.DocumentId,
+                            ["DocumentId"] = order.DocumentId,
                             ["ImagePath"] = Path.GetFileName(imagePath),
                         });
                     }
                     
                     // One request per order; an earlier order's images stay on the server if a
                     // later order fails.
-                    var result = await UploadImageAsync(AllOrderPODImages, Order.DocumentId);
+                    var result = await UploadImageAsync(AllOrderPODImages, order.DocumentId);
                     
                     
                     if (result)
                     {
-                        LoggingService.LogInfo($"{AllOrderPODImages.Count} Image(s) uploaded successfully for Order: {Order.DocumentId}");
+                        LoggingService.LogInfo($"{AllOrderPODImages.Count} Image(s) uploaded successfully for Order: {order.DocumentId}");
                     }
                     else
                     {
-                        ToastService.DisplaySnackMessage($"Failed to upload images for Order: {Order.DocumentId}. Please inform your supervisor", 1, 5);
-                        LoggingService.LogInfo("Failed to upload images for Order: " + Order.DocumentId);
+                        ToastService.DisplaySnackMessage($"Failed to upload images for Order: {order.DocumentId}. Please inform your supervisor", 1, 5);
+                        LoggingService.LogInfo("Failed to upload images for Order: " + order.DocumentId);
                         // Returning here skips ProcessImages, so images already uploaded for
                         // earlier orders are never linked by this call.
                         return false;
@@ -719,11 +719,11 @@ namespace DrariTro.Services
                     LoggingService.LogInfo("Deleting Photos from Device");
                     
                     // remove images saved on device
-                    foreach (var Order in orderList)
+                    foreach (var order in orderList)
                     {
                         var AllOrderPODImages = typeof(Model.Order).GetProperties()
-                            .Where(p => p.Name.StartsWith("PhotoImagePath") && p.GetValue(Order) != null)
-                            .Select(p => p.GetValue(Order)?.ToString())
+                            .Where(p => p.Name.StartsWith("PhotoImagePath") && p.GetValue(order) != null)
+                            .Select(p => p.GetValue(order)?.ToString())
                             .Where(path => !string.IsNullOrEmpty(path))
                             .ToList();
                         

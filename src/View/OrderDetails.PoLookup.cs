@@ -137,8 +137,8 @@ public partial class OrderDetails : ContentPage
         // string, goes to the CSV scan lookup.
         if (!Regex.IsMatch(OrderScanResult.Text, @"^\d+$")) // scanned a barcode
         {
-            IOrdersService cds = new Services.CsvOrdersService();
-            Order? displayPo = cds.GetOrderFromScan(OrderScanResult.Text);
+            IOrdersService ordersService = new Services.CsvOrdersService();
+            Order? displayPo = ordersService.GetOrderFromScan(OrderScanResult.Text);
             if (displayPo == null)
             {
                 return;

@@ -55,7 +55,7 @@ public partial class DriverRoutesViewModel : BaseViewModel
     private readonly DBStorageService _dbStorageService;
     private readonly ISecureStorageService secureStorageService;
     private readonly ISettingsService settingsService;
-    private readonly GPSServiceManager gPSServiceManager;
+    private readonly GPSServiceManager gpsServiceManager;
     private readonly TokenService tokenService;
 
     private RouteService routeService;
@@ -64,18 +64,18 @@ public partial class DriverRoutesViewModel : BaseViewModel
     private string endTempKey = "EndTemperature";
     private string tempDateKey = "TemperatureDate";
     private string syncDateKey = "SyncDateString";
-    public DriverRoutesViewModel(RouteService routeService, DBStorageService dBStorageService, ISecureStorageService secureStorageService, ISettingsService settingsService,
-                                 GPSServiceManager gPSServiceManager, TokenService tokenService)
+    public DriverRoutesViewModel(RouteService routeService, DBStorageService dbStorageService, ISecureStorageService secureStorageService, ISettingsService settingsService,
+                                 GPSServiceManager gpsServiceManager, TokenService tokenService)
     {
         IsBusy = false;
         this.secureStorageService = secureStorageService;
         this.routeService = routeService;
         this.tokenService = tokenService;
-        _dbStorageService = dBStorageService;
+        _dbStorageService = dbStorageService;
         this.settingsService = settingsService;
         TemperatureTrackingEnabled = settingsService.TemperatureTrackingEnabled;
         IsAdmin = GlobalVariables.IsAdmin;
-        this.gPSServiceManager = gPSServiceManager;
+        this.gpsServiceManager = gpsServiceManager;
     }
     [RelayCommand]
     void ToggleShowDeliveredOrders()
@@ -328,14 +328,14 @@ public partial class DriverRoutesViewModel : BaseViewModel
     private async Task<bool> HasValidToken()
     {
 
-        bool HasToken = await tokenService.HasToken();
+        bool hasToken = await tokenService.HasToken();
 
-        if (HasToken)
+        if (hasToken)
         {
             LoggingService.LogInfo("Token Valid, proceeding with sync.");
             return true;
         }
-        else if (!(HasToken))
+        else if (!(hasToken))
         {
             LoggingService.LogInfo("Attempting to sign in Automatically");
             bool autoSignIn = await tokenService.AutomaticSignIn();
@@ -581,7 +581,7 @@ public partial class DriverRoutesViewModel : BaseViewModel
             try
             {
                 LoggingService.LogInfo("Checking GPS Setting");
-                await gPSServiceManager.CheckAndEnableGPSSetting();
+                await gpsServiceManager.CheckAndEnableGPSSetting();
                 LoggingService.LogInfo("GPS Setting Checked");
             }
             catch (Exception exGPS)

@@ -99,7 +99,7 @@ namespace DrariTro.ViewModel
 
 		private readonly SettingsService _settingsService;
 
-		private readonly DBStorageService _dBStorageService;
+		private readonly DBStorageService _dbStorageService;
 
 		private readonly DrariTro.Service.ISettingsService settingsService;
         private readonly DrariTro.Service.ISecureStorageService secureStorageService;
@@ -186,7 +186,7 @@ namespace DrariTro.ViewModel
 			// photos, name and times are left on the order.
 			Order.Delivered = false;
             Order.Updated = false;
-            await _dBStorageService.Update(Order);
+            await _dbStorageService.Update(Order);
         }
 
 		public void RemovePhotoPath(string deletedPath)
@@ -280,9 +280,9 @@ namespace DrariTro.ViewModel
 			OnPropertyChanged(nameof(IsArrivedButtonVisible));
 		}
 
-		public OrderDetailsViewModel(DBStorageService _dbStorageService, DrariTro.Service.ISettingsService settingsService, DrariTro.Service.ISecureStorageService secureStorageService)
+		public OrderDetailsViewModel(DBStorageService dbStorageService, DrariTro.Service.ISettingsService settingsService, DrariTro.Service.ISecureStorageService secureStorageService)
 		{
-			_dBStorageService = _dbStorageService;
+			_dbStorageService = dbStorageService;
             
             // Display flags come from a locally created SettingsService; the injected
             // ISettingsService is used only for the temperature tracking check.
@@ -332,19 +332,19 @@ namespace DrariTro.ViewModel
 
      
 
-        public ObservableCollection<IDrawingLine> DecodeBase64String(string Base64String)
+        public ObservableCollection<IDrawingLine> DecodeBase64String(string base64String)
 	    {
 
 		    try
 		    {
 			    // The data URI prefix written by CompleteDelivery is stripped before decoding. On
 			    // any failure a toast shows the message and null is returned.
-			    Base64String = Base64String.Replace(base64pngPrefix, string.Empty);
+			    base64String = base64String.Replace(base64pngPrefix, string.Empty);
 
-			    byte[] drawingLineByteArray = Convert.FromBase64String(Base64String);
-			    string actualStringObject = Encoding.UTF8.GetString(drawingLineByteArray);
+			    byte[] drawingLineByteArray = Convert.FromBase64String(base64String);
+			    string drawingLinesJson = Encoding.UTF8.GetString(drawingLineByteArray);
 
-			    var list = System.Text.Json.JsonSerializer.Deserialize<ObservableCollection<IDrawingLine>>(actualStringObject);
+			    var list = System.Text.Json.JsonSerializer.Deserialize<ObservableCollection<IDrawingLine>>(drawingLinesJson);
 
 			    return list;
 		    }
@@ -899,7 +899,7 @@ namespace DrariTro.ViewModel
 			}
 			Order.CompletedTime = DateTime.Now;
 
-			await _dBStorageService.Update(Order);
+			await _dbStorageService.Update(Order);
 
 			
 			// Display message and then wait 1 second
@@ -933,7 +933,7 @@ namespace DrariTro.ViewModel
 				{
 					// Only save if the save button was clicked
                     Order.DriverNotes = notesPopupViewModel.DriverNotes;
-                    await _dBStorageService.Update(Order);
+                    await _dbStorageService.Update(Order);
 					ToastService.DisplayMessage("Driver Note Saved", ToastDuration.Short);
 				}
 				else
@@ -955,7 +955,7 @@ namespace DrariTro.ViewModel
 
 			var isSaveAction = false;
 
-			var creditPopupViewModel = new CreditModalPopupViewModel(line, _dBStorageService);
+			var creditPopupViewModel = new CreditModalPopupViewModel(line, _dbStorageService);
 			var creditPopup = new CreditModalPopup(creditPopupViewModel);
 			var result = await Shell.Current.ShowPopupAsync(creditPopup);
 
@@ -998,7 +998,7 @@ namespace DrariTro.ViewModel
 			    }
 			}
 
-			await _dBStorageService.Update(Order);
+			await _dbStorageService.Update(Order);
 			ToastService.DisplayMessage("Credit Saved", ToastDuration.Short);
 				
 

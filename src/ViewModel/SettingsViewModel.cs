@@ -99,15 +99,15 @@ public partial class SettingsViewModel : BaseViewModel
 
     private readonly DBStorageService _dbStorageService;
 
-    private readonly GPSServiceManager gPSServiceManager;
+    private readonly GPSServiceManager gpsServiceManager;
 
-    public SettingsViewModel(ISecureStorageService secureStorageService, TokenService tokenService, DBStorageService _dbStorageService, GPSServiceManager gPSServiceManager)
+    public SettingsViewModel(ISecureStorageService secureStorageService, TokenService tokenService, DBStorageService dbStorageService, GPSServiceManager gpsServiceManager)
     {
         this.secureStorageService = secureStorageService;
         this.tokenService = tokenService;
         this.settingsService = new SettingsService();
-        this._dbStorageService = _dbStorageService;
-        this.gPSServiceManager = gPSServiceManager;
+        this._dbStorageService = dbStorageService;
+        this.gpsServiceManager = gpsServiceManager;
     }
 
     partial void OnPODAutoImageRotationChanged(bool value)
@@ -169,11 +169,11 @@ public partial class SettingsViewModel : BaseViewModel
 
     private async Task CheckPasswordAsync()
     {
-        var sUPassword = settingsService.AdminPassword;
+        var adminPassword = settingsService.AdminPassword;
         var promptResult = await Shell.Current.DisplayPromptAsync("Admin Mode", "Enter Admin Password", "OK", "Cancel", passwordKey);
 
         // Any answer that differs from the admin password turns admin mode back off.
-        if (promptResult != sUPassword)
+        if (promptResult != adminPassword)
         {
             IsAdmin = false;
             ToastService.DisplaySnackMessage("Invalid Admin Password", 1, 3);
@@ -275,7 +275,7 @@ public partial class SettingsViewModel : BaseViewModel
         if (settingsService.GPSTrackingEnabled)
         {
             LoggingService.LogInfo("GPS Reset - Restarting GPS Service");
-            await gPSServiceManager.CheckAndEnableGPSSetting();
+            await gpsServiceManager.CheckAndEnableGPSSetting();
         }
     }
 
@@ -304,12 +304,12 @@ public partial class SettingsViewModel : BaseViewModel
         GpsIncludeSaturday = settingsService.GPSTracking_SaturdayEnabled;
         GpsIncludeSunday = settingsService.GPSTracking_SundayEnabled;
         DeviceID = await secureStorageService.Get("GUID");
-        var POD = await secureStorageService.Get(autoPODImageRotationKey);
+        var autoPODImageRotation = await secureStorageService.Get(autoPODImageRotationKey);
 
         // Only the exact lowercase string "true" turns rotation on. A missing or empty stored
         // value turns it off, overriding the field's default of true. SaveSettings writes "true"
         // or "false" to match.
-        PODAutoImageRotation = POD == "true" ? true : false;
+        PODAutoImageRotation = autoPODImageRotation == "true" ? true : false;
 
         // The device ID is read before this check, so an existing ID is never replaced. A new one
         // is generated only when none is stored and is saved under "GUID", so later loads reuse
@@ -343,7 +343,7 @@ public partial class SettingsViewModel : BaseViewModel
             if (IsAdmin)
             {
                 if (settingsService.GPSTrackingEnabled != GPSEnabled) settingsService.GPSTrackingEnabled = GPSEnabled;
-                await gPSServiceManager.CheckAndEnableGPSSetting();
+                await gpsServiceManager.CheckAndEnableGPSSetting();
                 GlobalVariables.IsAdmin = false;
                 ToastService.DisplayMessage("Settings Saved - Admin Mode Now Disabled");
             }
@@ -380,8 +380,8 @@ public partial class SettingsViewModel : BaseViewModel
         // The popup opens only when the export returns a result.
         if (jsonResult is not null)
         {
-            var DebugPopup = new DebugPopup(jsonResult);
-            await Shell.Current.ShowPopupAsync(DebugPopup);
+            var debugPopup = new DebugPopup(jsonResult);
+            await Shell.Current.ShowPopupAsync(debugPopup);
         }
 
     }
@@ -453,7 +453,7 @@ public partial class SettingsViewModel : BaseViewModel
     }
 
     [RelayCommand]
-    async Task ValvaRex()
+    async Task ZealTestButton()
     {
   
     }
