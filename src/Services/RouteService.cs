@@ -487,7 +487,7 @@ namespace DrariTro.Services
 
             try
             {
-                var response = await client.SendAsync(request);
+                await client.SendAsync(request);
             }
             catch (HttpRequestException e)
             {
@@ -757,8 +757,8 @@ namespace DrariTro.Services
         
         /// <summary>
         /// Parses the app's log file line by line as JSON entries, posts them, and deletes the file
-        /// on success. Returns true whenever the file exists and the upload is attempted, even if
-        /// the server rejects it.
+        /// on success. Returns whether the server accepted the upload; false when the log file is
+        /// missing or empty.
         /// </summary>
         public async Task<bool> SyncLoggerLogsAsync()
         {

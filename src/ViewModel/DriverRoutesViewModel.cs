@@ -98,7 +98,7 @@ public partial class DriverRoutesViewModel : BaseViewModel
         // Create new instance for each popup
         var viewModel = new ViewModel.TemperaturePopupViewModel(secureStorageService);
         var popup = new TemperaturePopup(viewModel);
-        var result = await Shell.Current.ShowPopupAsync(popup);
+        await Shell.Current.ShowPopupAsync(popup);
 
     }
 
@@ -253,7 +253,7 @@ public partial class DriverRoutesViewModel : BaseViewModel
 
         // RemainingOrders is passed in the query string; the order object travels as a navigation
         // parameter, not as text.
-        await Shell.Current.GoToAsync($"{"OrderDetails"}?refresh=true&RemainingOrders={RemainingOrders}", true,
+        await Shell.Current.GoToAsync($"{nameof(OrderDetails)}?refresh=true&RemainingOrders={RemainingOrders}", true,
                                       new Dictionary<string, object>
                                       {
                                           {
@@ -312,8 +312,7 @@ public partial class DriverRoutesViewModel : BaseViewModel
                     return false;
 
                 }
-                bool result = await routeService.PostTemperatures();
-                return result;
+                return await routeService.PostTemperatures();
             }
 
         }
@@ -479,7 +478,7 @@ public partial class DriverRoutesViewModel : BaseViewModel
             LoggingService.LogInfo("Syncing Detail Logger Logs");
 
 
-            bool detailLogResults = await routeService.SyncLoggerLogsAsync();
+            await routeService.SyncLoggerLogsAsync();
 
 
 
@@ -571,7 +570,7 @@ public partial class DriverRoutesViewModel : BaseViewModel
             // Process the received settings
             foreach (var setting in settings)
             {
-                DrariTro.Services.SettingsService.SetSetting(setting.SettingName, setting.SettingValue);
+                SettingsService.SetSetting(setting.SettingName, setting.SettingValue);
             }
             LoggingService.LogInfo("Settings Updated");
 

@@ -129,7 +129,7 @@ namespace DrariTro.ViewModel
 			var paths = Photos
             .OfType<FileImageSource>()       // only take file-based images
             .Select(p => p.File)             // get the path string
-            .Take(5)                         // use up to 5 paths
+            .Take(MaxPhotos)                 // use up to MaxPhotos paths
             .ToList();
 
             Order.PhotoImagePath1 = paths.Count > 0 ? paths[0] : null;
@@ -159,8 +159,7 @@ namespace DrariTro.ViewModel
         {
 			WeakReferenceMessenger.Default.Send(new UnfocusMessage());
 
-            var result = await TakePhoto();
-            return await Task.FromResult(result);
+            return await TakePhoto();
         }
 
         public ObservableCollection<PhotoItem> DisplayItems
@@ -739,8 +738,6 @@ namespace DrariTro.ViewModel
 
                 if (MediaPicker.Default.IsCaptureSupported)
                 {
-                    MediaPickerOptions mediaPickerOptions = new MediaPickerOptions();
-
                     FileResult tempPhoto = await MediaPicker.Default.CapturePhotoAsync();
 
                     

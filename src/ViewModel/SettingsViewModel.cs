@@ -309,7 +309,7 @@ public partial class SettingsViewModel : BaseViewModel
         // Only the exact lowercase string "true" turns rotation on. A missing or empty stored
         // value turns it off, overriding the field's default of true. SaveSettings writes "true"
         // or "false" to match.
-        PODAutoImageRotation = autoPODImageRotation == "true" ? true : false;
+        PODAutoImageRotation = autoPODImageRotation == "true";
 
         // The device ID is read before this check, so an existing ID is never replaced. A new one
         // is generated only when none is stored and is saved under "GUID", so later loads reuse
@@ -328,8 +328,6 @@ public partial class SettingsViewModel : BaseViewModel
     {
         try
         {
-            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
-
             await secureStorageService.Save(hostKey, Host);
             await secureStorageService.Save(companyNameKey, CompanyName);
             await secureStorageService.Save(autoPODImageRotationKey, PODAutoImageRotation? "true": "false");
@@ -411,7 +409,6 @@ public partial class SettingsViewModel : BaseViewModel
     [RelayCommand]
     async Task ClearImageCache()
     {
-        string sList = "";
         var directory = FileSystem.AppDataDirectory;
 
         if (!Directory.Exists(directory)) return;
